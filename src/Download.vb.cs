@@ -6,10 +6,6 @@ namespace DownFile
         {
         }
 
-        private static string saveFileName;
-
-        private static string saveFileYypeV;
-
         private static string tempStr = ".temp";
 
         public static void Main(string url, string saveFileV, string FileYypeV = "")
@@ -29,13 +25,11 @@ namespace DownFile
                     {
                         client.DownloadProgressChanged += new System.Net.DownloadProgressChangedEventHandler(Client_DownloadProgressChanged);
                         client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(Client_DownloadFileCompleted);
-                        // The completion handler reads these static fields, so they are set before
-                        // the download starts.
-                        saveFileName = saveFileV;
-                        saveFileYypeV = FileYypeV;
                         // The file is saved with ".temp" added, so "a.zip" becomes "a.zip.temp".
                         // The call returns at once, and the events report progress and completion.
-                        client.DownloadFileAsync(new System.Uri(url), saveFileV + tempStr);
+                        // The name and type travel with this download's own completion event, so a
+                        // second download started before this one finishes doesn't change them.
+                        client.DownloadFileAsync(new System.Uri(url), saveFileV + tempStr, new string[]{saveFileV, FileYypeV});
                     }
                 }
                 catch (System.Exception ex)
@@ -52,10 +46,13 @@ namespace DownFile
 
         private static void Client_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            string[] saveFileArgs = (string[])e.UserState;
+            string saveFileName = saveFileArgs[0];
+            string saveFileYypeV = saveFileArgs[1];
             if (e.Error == null)
             {
-                // This is a case-sensitive match. Only the "webdata" type is checked and renamed
-                // here; other types keep the .temp name.
+                // This is a case-sensitive match. Only the "webdata" type is checked for an error
+                // page here; other types replace the file at once.
                 if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(saveFileYypeV, "webdata", false) == 0)
                 {
                     string fDatas;
@@ -67,9 +64,13 @@ namespace DownFile
                     //如果不是错误页面
                     if (Microsoft.VisualBasic.Strings.InStr(fDatas, "<h1>", Microsoft.VisualBasic.CompareMethod.Binary) <= 0 & Microsoft.VisualBasic.Strings.InStr(fDatas, "</html>", Microsoft.VisualBasic.CompareMethod.Binary) <= 0)
                     {
-                        DFileOK();
+                        DFileOK(saveFileName);
                         return;
                     }
+                }
+                else
+                {
+                    DFileOK(saveFileName);
                 }
             }
             else
@@ -78,7 +79,7 @@ namespace DownFile
             }
         }
 
-        private static void DFileOK()
+        private static void DFileOK(string saveFileName)
         {
             // File.Move fails when the target exists, so any older file is removed first.
             if (System.IO.File.Exists(saveFileName))
@@ -143,6 +144,11 @@ namespace DownFile
                 {
                     System.Console.WriteLine(string.Format("Error making HTTP request: {0}", webEx.Message));
                 }
+            }
+            catch (System.Exception ex)
+            {
+                // A malformed or non-http url fails here and stays 0, like any other failure.
+                System.Console.WriteLine(string.Format("Error making HTTP request: {0}", ex.Message));
             }
 
             return retuInt;

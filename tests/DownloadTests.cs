@@ -24,6 +24,7 @@ namespace DownFile.Tests
         }
 
         // HEAD answers with the status and length, GET with the body, unknown paths with 404.
+        // A GET of slow.txt is answered half a second late, on its own task.
         private void Serve()
         {
             while (listener.IsListening)
@@ -39,23 +40,33 @@ namespace DownFile.Tests
                 }
 
                 string path = context.Request.Url.AbsolutePath;
-                string body = path == "/page.txt" ? Page : path == "/error.html" ? ErrorPage : null;
-                if (body == null)
+                if (path == "/slow.txt" && context.Request.HttpMethod == "GET")
                 {
-                    context.Response.StatusCode = 404;
-                }
-                else
-                {
-                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
-                    context.Response.ContentLength64 = bytes.Length;
-                    if (context.Request.HttpMethod == "GET")
-                    {
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    }
+                    System.Threading.Tasks.Task.Delay(500).ContinueWith(delay => Answer(context, Page));
+                    continue;
                 }
 
-                context.Response.Close();
+                Answer(context, path == "/page.txt" || path == "/slow.txt" ? Page : path == "/error.html" ? ErrorPage : null);
             }
+        }
+
+        private static void Answer(System.Net.HttpListenerContext context, string body)
+        {
+            if (body == null)
+            {
+                context.Response.StatusCode = 404;
+            }
+            else
+            {
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                context.Response.ContentLength64 = bytes.Length;
+                if (context.Request.HttpMethod == "GET")
+                {
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                }
+            }
+
+            context.Response.Close();
         }
 
         public void Dispose()
@@ -89,12 +100,16 @@ namespace DownFile.Tests
         }
 
         [Xunit.Fact]
-        public void PlainDownloadKeepsTheTempName()
+        public void PlainDownloadsStartedTogetherEachReplaceTheirOwnFile()
         {
-            string file = System.IO.Path.Combine(dir, "a.txt");
-            DownFile.Download.Main(baseUrl + "page.txt", file);
-            Xunit.Assert.Equal(Page, ReadWhenHolds(file + ".temp", Page));
-            Xunit.Assert.False(System.IO.File.Exists(file));
+            string first = System.IO.Path.Combine(dir, "a.txt");
+            string second = System.IO.Path.Combine(dir, "b.txt");
+            DownFile.Download.Main(baseUrl + "slow.txt", first);
+            DownFile.Download.Main(baseUrl + "page.txt", second);
+            Xunit.Assert.Equal(Page, ReadWhenHolds(first, Page));
+            Xunit.Assert.Equal(Page, ReadWhenHolds(second, Page));
+            Xunit.Assert.False(System.IO.File.Exists(first + ".temp"));
+            Xunit.Assert.False(System.IO.File.Exists(second + ".temp"));
         }
 
         [Xunit.Fact]
@@ -121,10 +136,11 @@ namespace DownFile.Tests
         }
 
         [Xunit.Fact]
-        public void NotFoundUrlDownloadsNothing()
+        public void NotFoundOrMalformedUrlDownloadsNothing()
         {
             string file = System.IO.Path.Combine(dir, "missing.txt");
             DownFile.Download.Main(baseUrl + "missing.txt", file, "webdata");
+            DownFile.Download.Main("no url", file, "webdata");
             Xunit.Assert.False(System.IO.File.Exists(file));
             Xunit.Assert.False(System.IO.File.Exists(file + ".temp"));
         }
