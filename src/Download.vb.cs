@@ -8,12 +8,12 @@ namespace DownFile
 
         private static string tempStr = ".temp";
 
-        public static void Main(string url, string saveFileV, string FileYypeV = "")
+        public static void Main(string url, string saveFileV, string FileTypeV = "")
         {
-            Start(url, saveFileV, FileYypeV);
+            Start(url, saveFileV, FileTypeV);
         }
 
-        public static void Start(string url, string saveFileV, string FileYypeV = "")
+        public static void Start(string url, string saveFileV, string FileTypeV = "")
         {
             // The download starts only when HttpStatus returned exactly 200. A return of 0 (any
             // failure) or 404 skips it without a message from this method.
@@ -29,7 +29,7 @@ namespace DownFile
                         // The call returns at once, and the events report progress and completion.
                         // The name and type travel with this download's own completion event, so a
                         // second download started before this one finishes doesn't change them.
-                        client.DownloadFileAsync(new System.Uri(url), saveFileV + tempStr, new string[]{saveFileV, FileYypeV});
+                        client.DownloadFileAsync(new System.Uri(url), saveFileV + tempStr, new string[]{saveFileV, FileTypeV});
                     }
                 }
                 catch (System.Exception ex)
@@ -48,12 +48,12 @@ namespace DownFile
         {
             string[] saveFileArgs = (string[])e.UserState;
             string saveFileName = saveFileArgs[0];
-            string saveFileYypeV = saveFileArgs[1];
+            string saveFileTypeV = saveFileArgs[1];
             if (e.Error == null)
             {
                 // This is a case-sensitive match. Only the "webdata" type is checked for an error
                 // page here; other types replace the file at once.
-                if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(saveFileYypeV, "webdata", false) == 0)
+                if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(saveFileTypeV, "webdata", false) == 0)
                 {
                     string fDatas;
                     string filePath = saveFileName + tempStr;
