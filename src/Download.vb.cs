@@ -130,9 +130,8 @@ namespace DownFile
                     }
                 }
             }
-            catch (System.Net.WebException ex)
+            catch (System.Net.WebException webEx)
             {
-                System.Net.WebException webEx = ex;
                 // HTTP请求异常
                 if (webEx.Response != null)
                 {
