@@ -1,6 +1,5 @@
 namespace DownFile.Tests
 {
-    // Download keeps static fields, so all its tests stay in this one class and run one after another.
     public class DownloadTests : System.IDisposable
     {
         private const string Page = "plain page\nsecond line\n";
